@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Common;
-using ObteNex.AOP.Attribute;
 using LM;
 using MiniJSON;
 using UnityEngine;
