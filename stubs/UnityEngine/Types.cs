@@ -48,11 +48,6 @@ namespace UnityEngine
         {
             return HashCode.Combine(x, y);
         }
-
-        public override string ToString()
-        {
-            return "(" + x + ", " + y + ")";
-        }
     }
 
     public struct Rect
