@@ -20,6 +20,11 @@ namespace GameFramework
         /// bundle from being requested twice.
         /// </summary>
         private static readonly Dictionary<string, AssetBundleCreateRequest> AssetBundleCreatesInProgress = new Dictionary<string, AssetBundleCreateRequest>();
+        /// <summary>
+        /// References taken on a bundle while its create request was in progress, beyond the one of
+        /// the call that started it; the loaded entry starts with them added.
+        /// </summary>
+        private static readonly Dictionary<string, int> PendingReferences = new Dictionary<string, int>();
 
         /// <summary>
         /// Full dependency list per bundle, recorded only when non-empty. It gates readiness in
@@ -81,9 +86,12 @@ namespace GameFramework
 
             _basePath = System.IO.Path.Combine(Application.persistentDataPath, platformName);
             // The host object drives Update, which finishes pending loads; DontDestroyOnLoad keeps
-            // it across scene changes.
-            var manager = new GameObject("ABManager", typeof(ABManager));
-            DontDestroyOnLoad(manager);
+            // it across scene changes, and a second Initialize after Unload reuses it.
+            if (FindObjectOfType<ABManager>() == null)
+            {
+                var manager = new GameObject("ABManager", typeof(ABManager));
+                DontDestroyOnLoad(manager);
+            }
             // Simulation reads no manifest, so AssetBundleManifest stays null.
             if (SimulateAssetBundleInEditor) return;
             LoadManifest(platformName);
@@ -131,7 +139,12 @@ namespace GameFramework
                 bundle.AssetBundle.Unload(true);
             }
 
+            // A pending request still loads its bundle, so it is unloaded too.
+            foreach (var request in AssetBundleCreatesInProgress.Values)
+                request.assetBundle?.Unload(true);
+
             LoadedAssetBundles.Clear();
+            PendingReferences.Clear();
             AssetBundleLoadersInProgress.Clear();
             AssetBundleCreatesInProgress.Clear();
             Dependencies.Clear();
@@ -158,8 +171,8 @@ namespace GameFramework
         }
 
         /// <summary>
-        /// Returns null in simulation or without a manifest. Dependencies are walked only when the
-        /// bundle was not already loaded.
+        /// Returns null in simulation or without a manifest. Dependencies are walked only when this
+        /// call started the bundle's load.
         /// </summary>
         public static AssetBundleLoadOperation LoadAssetBundle(string assetBundleName)
         {
@@ -182,14 +195,16 @@ namespace GameFramework
         }
 
         /// <summary>
-        /// Releases one reference on the bundle, then one on each recorded dependency.
+        /// Releases one reference on the bundle; once the bundle is unloaded, one on each recorded
+        /// dependency.
         /// </summary>
         public static void UnloadAssetBundle(string assetBundleName)
         {
             if (SimulateAssetBundleInEditor) return;
 
             UnloadAssetBundleInternal(assetBundleName);
-            UnloadDependencies(assetBundleName);
+            if (!LoadedAssetBundles.ContainsKey(assetBundleName))
+                UnloadDependencies(assetBundleName);
         }
 
         private static void UnloadDependencies(string assetBundleName)
@@ -197,8 +212,7 @@ namespace GameFramework
             if (!Dependencies.TryGetValue(assetBundleName, out var dependencies)) return;
             foreach (var t in dependencies)
                 UnloadAssetBundleInternal(t);
-            // The list is dropped after a single release, so a second unload of the same name
-            // releases only the bundle itself.
+            // The list is dropped with the bundle, whose load took its references.
             Dependencies.Remove(assetBundleName);
         }
 
@@ -231,8 +245,8 @@ namespace GameFramework
         }
 
         /// <summary>
-        /// Returns true only when the bundle was already loaded and its count was raised; returns
-        /// false when a load is in flight or has just been started.
+        /// Returns true when the bundle was already loaded or in flight and a reference was taken;
+        /// returns false when a load has just been started.
         /// </summary>
         private static bool LoadAssetBundleInternal(string assetBundleName)
         {
@@ -243,7 +257,13 @@ namespace GameFramework
                 return true;
             }
 
-            if (AssetBundleCreatesInProgress.ContainsKey(assetBundleName)) return false;
+            if (AssetBundleCreatesInProgress.ContainsKey(assetBundleName))
+            {
+                PendingReferences.TryGetValue(assetBundleName, out var pending);
+                PendingReferences[assetBundleName] = pending + 1;
+                return true;
+            }
+
             // decrypt encrypted assetbundle in memory
             if (assetBundleName.Contains("encrypted") && _decrypt != null)
             {
@@ -310,10 +330,20 @@ namespace GameFramework
 
         private static void ProcessFinishedOperation(KeyValuePair<string, AssetBundleCreateRequest> operation)
         {
+            PendingReferences.Remove(operation.Key, out var pending);
+            // A missing or corrupt file gives no bundle; nothing is stored for it.
+            if (operation.Value.assetBundle == null)
+            {
+                Debug.LogError(operation.Key + " failed to load");
+                return;
+            }
+
             Debug.Log(operation.Key + " has been loaded successfully");
             // The new entry's count of 1 stands for the reference taken by the call that started
-            // the load.
-            LoadedAssetBundles.Add(operation.Key, new LoadedAssetBundle(operation.Value.assetBundle));
+            // the load, plus those taken while it was in progress.
+            var loadedAssetBundle = new LoadedAssetBundle(operation.Value.assetBundle);
+            loadedAssetBundle.ReferencedCount += pending;
+            LoadedAssetBundles.Add(operation.Key, loadedAssetBundle);
         }
 
         /// <summary>

@@ -187,7 +187,7 @@ namespace GameFramework
                             var directory = Path.GetDirectoryName(destPath);
                             if (directory != null && !Directory.Exists(directory))
                                 Directory.CreateDirectory(directory);
-                            File.Copy(filePath, destPath);
+                            File.Copy(filePath, destPath, true);
                         }
                     }
                     else
@@ -212,10 +212,16 @@ namespace GameFramework
                             var destPath = PathUtils.PathCombine(Application.persistentDataPath, realyPath);
                             wwwPool.Spawn().Communicate(filePath, null, (success, error, bytes) =>
                             {
-                                var directory = Path.GetDirectoryName(destPath);
-                                if (directory != null && !Directory.Exists(directory))
-                                    Directory.CreateDirectory(directory);
-                                File.WriteAllBytes(destPath, bytes);
+                                // A file that can't be read is skipped, as a missing one is in the
+                                // editor.
+                                if (success)
+                                {
+                                    var directory = Path.GetDirectoryName(destPath);
+                                    if (directory != null && !Directory.Exists(directory))
+                                        Directory.CreateDirectory(directory);
+                                    File.WriteAllBytes(destPath, bytes);
+                                }
+
                                 uncompleteCount -= 1;
                             });
                         }
@@ -248,6 +254,7 @@ namespace GameFramework
                 var compressPaths = Directory.GetFiles(Application.persistentDataPath, CompressedPattern,
                     SearchOption.TopDirectoryOnly);
                 var count = compressPaths.Length;
+                var failed = false;
                 if (count > 0)
                 {
                     foreach (var path in compressPaths)
@@ -258,10 +265,12 @@ namespace GameFramework
                             outputPath = PathUtils.PathCombine(outputPath, "Textures");
                         Loom.StartSingleThread(delegate
                         {
-                            if (SharpZip.DecomparessFile(localpath, outputPath))
+                            if (!SharpZip.DecomparessFile(localpath, outputPath))
                             {
-                                count -= 1;
+                                failed = true;
                             }
+
+                            Interlocked.Decrement(ref count);
                         });
                     }
 
@@ -269,8 +278,12 @@ namespace GameFramework
                         yield return null;
                 }
 
-                PlayerPrefs.SetInt(StreamingAssetsUncompressedKey, 1);
-                PlayerPrefs.Save();
+                // A failed archive is tried again on the next run.
+                if (!failed)
+                {
+                    PlayerPrefs.SetInt(StreamingAssetsUncompressedKey, 1);
+                    PlayerPrefs.Save();
+                }
             }
         }
 
@@ -582,14 +595,14 @@ namespace GameFramework
                     var sourcePath = PathUtils.PathCombine(Application.temporaryCachePath, path);
                     if (File.Exists(sourcePath))
                     {
-                        if (path.Contains(CompressedAssets))
+                        if (path.Contains(CompressedAssets) || path.Contains(CompressedTextures))
                         {
                             PlayerPrefs.DeleteKey(StreamingAssetsUncompressedKey);
                             PlayerPrefs.Save();
                         }
 
                         var realyPath = path.Replace(DirectorySeparatorCharReplace, Path.DirectorySeparatorChar);
-                        processStatus.processCount += 1;
+                        Interlocked.Increment(ref processStatus.processCount);
                         var patch = false;
                         string newSha1 = null;
                         if (_downloadList[path] is Dictionary<string, object> downloadInfo &&
@@ -624,16 +637,16 @@ namespace GameFramework
                                             "pathed result dont match the orginal, patchedSha1 : {0}, newSha1 : {1}, oldSha1 : {2}, sourceSha1: {3}",
                                             patchedSha1, newSha1,
                                             FileHashUtils.SHA1File(oldFile), FileHashUtils.SHA1File(sourcePath));
-                                        processStatus.failedCount += 1;
+                                        Interlocked.Increment(ref processStatus.failedCount);
                                     }
                                 }
                                 catch (Exception)
                                 {
-                                    processStatus.failedCount += 1;
+                                    Interlocked.Increment(ref processStatus.failedCount);
                                 }
                                 finally
                                 {
-                                    processStatus.processCount -= 1;
+                                    Interlocked.Decrement(ref processStatus.processCount);
                                     File.Delete(sourcePath);
                                 }
                             });
@@ -641,7 +654,7 @@ namespace GameFramework
                         else
                         {
                             File.Move(sourcePath, PathUtils.PathCombine(outputPath, path));
-                            processStatus.processCount -= 1;
+                            Interlocked.Decrement(ref processStatus.processCount);
                         }
                     }
                 }

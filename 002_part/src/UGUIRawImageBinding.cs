@@ -36,12 +36,9 @@ public class UGUIRawImageBinding : UIBinding.TextBinding
         OnValidate();
         if (RawImage != null)
         {
-            if (UseCustomSize)
-            {
-                // Seeds the custom size from the current rect so adding the component does not
-                // resize it.
-                CustomSize = RawImage.rectTransform.sizeDelta;
-            }
+            // Seeds the custom size from the current rect, so turning custom size on later does
+            // not resize it.
+            CustomSize = RawImage.rectTransform.sizeDelta;
         }
     }
 

@@ -35,11 +35,19 @@ namespace GameFramework.Tests
         {
             var manager = InitializeSample();
             ABManager.LoadAssetBundle("ui");
+            ABManager.LoadAssetBundle("ui");
             Host.RunFrame();
             Assert.Null(ABManager.GetLoadedAssetBundle("ui"));
             Host.RunFrame();
             Assert.NotNull(ABManager.GetLoadedAssetBundle("ui"));
             Assert.NotNull(ABManager.GetLoadedAssetBundle("base"));
+
+            // Two requests in flight and one after the load: dependencies go with the last release.
+            Run(manager, ABManager.LoadAssetBundle("ui"));
+            ABManager.UnloadAssetBundle("ui");
+            ABManager.UnloadAssetBundle("ui");
+            Assert.Equal("ui:1", ABManager.GetLoadedAssetBundle("ui").ToString());
+            Assert.Equal("base:1", ABManager.GetLoadedAssetBundle("base").ToString());
 
             Run(manager, ABManager.LoadAssetBundle("base"));
             ABManager.UnloadAssetBundle("ui");
@@ -49,6 +57,10 @@ namespace GameFramework.Tests
             Assert.Null(ABManager.GetLoadedAssetBundle("base"));
 
             Run(manager, ABManager.LoadAssetBundle("base"));
+            // A bundle whose file is missing is not stored as loaded.
+            ABManager.LoadAssetBundle("missing");
+            Host.RunFrame();
+            Assert.Null(ABManager.LoadAsset<TextAsset>("missing", "title"));
             ABManager.Unload();
             Assert.Null(ABManager.GetLoadedAssetBundle("base"));
             Assert.Null(ABManager.AssetBundleManifest);

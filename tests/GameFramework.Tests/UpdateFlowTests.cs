@@ -1,4 +1,5 @@
 using System.IO;
+using System.IO.Compression;
 using UnityEngine;
 using Xunit;
 
@@ -69,6 +70,19 @@ namespace GameFramework.Tests
             Assert.Equal(2, loaded);
             Assert.False(File.Exists(Persistent("Textures/placeholder.png")));
             Assert.Equal("{\"greeting\":\"kept\"}", File.ReadAllText(Persistent("Linux/base")));
+
+            // A streaming asset that can't be read and an archive that can't be uncompressed end
+            // the sync; the archives are tried again later.
+            Application.resourcesFolder = Directory.CreateDirectory(Path.Combine(Root, "resources")).FullName;
+            File.WriteAllText(Path.Combine(Root, "resources", "StreamingAssetsManifest.json"),
+                "{\"Paths\":[\"Linux/Linux\",\"Linux/base\",\"Linux/ui\",\"CompressedTextures\",\"Missing\"]}");
+            File.WriteAllText(Persistent("CompressedJunk"), "not a zip");
+            AppUpdateMgr.DeleteStreamingAssetsSyncedKey();
+            AppUpdateMgr.DeleteStreamingAssetsUncompressedKey();
+            Run(manager, manager.SyncAssetManifest());
+            Assert.Equal(3, loaded);
+            Assert.True(File.Exists(Persistent("Textures/placeholder.png")));
+            Assert.Equal(0, PlayerPrefs.GetInt("StreamingAssetsUncompressed"));
         }
 
         [Fact]
@@ -106,7 +120,11 @@ namespace GameFramework.Tests
         public void AssetUpdateWaitsForTheDecisionThenDownloadsPatchesAndReloads()
         {
             var manager = NewManager();
-            StartServer(manager, Available);
+            var published = StartServer(manager, Available);
+            // A new CompressedTextures is published too, and is uncompressed again.
+            using (var zip = ZipFile.Open(Path.Combine(published, "files", "CompressedTextures"), ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(zip.CreateEntry("placeholder.png").Open()))
+                writer.Write("new");
             string size = null;
             float progress = 0;
             var processed = false;
@@ -117,7 +135,7 @@ namespace GameFramework.Tests
             Run(manager, manager.CheckAppState());
             var update = manager.StartCoroutine(manager.CheckAssetUpdate());
             Assert.True(Host.RunUntil(() => size != null, 20));
-            Assert.Equal("701 B", size);
+            Assert.Equal("840 B", size);
             for (var i = 0; i < 10; i++)
                 Host.RunFrame();
             Assert.Equal(0f, progress);
@@ -132,6 +150,7 @@ namespace GameFramework.Tests
             Assert.Equal("118772b7dc44470225546d445539b8cf02126c58",
                 JsonUtility.FromJson<AssetBundleManifest>(File.ReadAllText(Persistent("Linux/Linux"))).Builds[1].Sha1);
             Assert.Contains("updated", ABManager.LoadAsset<TextAsset>("ui", "title").text);
+            Assert.Equal("new", File.ReadAllText(Persistent("Textures/placeholder.png")));
         }
 
         [Fact]
