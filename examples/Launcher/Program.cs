@@ -1,5 +1,5 @@
 // The start of the program. It does the host's part of the Unity engine stand-in and no more: it sets
-// the folders, creates the AppUpdateMgr GameObject and a loading screen made of the 002_part bindings,
+// the folders, creates the AppUpdateMgr GameObject and a loading screen made of the UIBinding bindings,
 // and runs frames while the boot and update flow runs. The update server stand-in must be listening
 // where Resources/AppUpdateSettings.json points (README).
 using System;
