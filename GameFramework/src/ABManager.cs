@@ -160,9 +160,9 @@ namespace GameFramework
             LoadedAssetBundles.TryGetValue(assetBundleName, out var loadedAssetBundle);
             if (loadedAssetBundle == null) return null;
             if (!Dependencies.TryGetValue(assetBundleName, out var dependencies)) return loadedAssetBundle;
-            foreach (var t in dependencies)
+            foreach (var dependencyName in dependencies)
             {
-                LoadedAssetBundles.TryGetValue(t, out var dependency);
+                LoadedAssetBundles.TryGetValue(dependencyName, out var dependency);
                 if (dependency == null)
                     return null;
             }
@@ -210,8 +210,8 @@ namespace GameFramework
         private static void UnloadDependencies(string assetBundleName)
         {
             if (!Dependencies.TryGetValue(assetBundleName, out var dependencies)) return;
-            foreach (var t in dependencies)
-                UnloadAssetBundleInternal(t);
+            foreach (var dependency in dependencies)
+                UnloadAssetBundleInternal(dependency);
             // The list is dropped with the bundle, whose load took its references.
             Dependencies.Remove(assetBundleName);
         }
@@ -222,9 +222,8 @@ namespace GameFramework
             // dependency is absent.
             var bundle = GetLoadedAssetBundle(assetBundleName);
             if (bundle == null) return;
-            var assetBundle = bundle;
             // Only the last release unloads the bundle and removes its entry.
-            if (--assetBundle.ReferencedCount != 0) return;
+            if (--bundle.ReferencedCount != 0) return;
             bundle.OnUnload();
             LoadedAssetBundles.Remove(assetBundleName);
             Debug.Log(assetBundleName + " has been unloaded successfully");
@@ -297,8 +296,8 @@ namespace GameFramework
             if (dependencies.Length == 0) return;
             Dependencies[assetBundleName] = dependencies;
             // Each dependency gains a reference, or gets a load started.
-            foreach (var t in dependencies)
-                LoadAssetBundleInternal(t);
+            foreach (var dependency in dependencies)
+                LoadAssetBundleInternal(dependency);
         }
 
         void Update()
@@ -394,8 +393,7 @@ namespace GameFramework
                     Debug.LogError("There is no asset with name \"" + assetName + "\" in " + assetBundleName);
                     return null;
                 }
-                var target = LoadAssetAtPath<T>(assetPaths[0]);
-                return target;
+                return LoadAssetAtPath<T>(assetPaths[0]);
             }
 
             // 非编辑器模式，通过ABBundle加载Asset
@@ -406,8 +404,7 @@ namespace GameFramework
                 return null;
             }
 
-            var asset = bundle.AssetBundle.LoadAsset<T>(assetName);
-            return asset;
+            return bundle.AssetBundle.LoadAsset<T>(assetName);
         }
 
         private static Func<string, string, string[]> _onGetAssetPathsFromAssetBundleAndAssetName;
