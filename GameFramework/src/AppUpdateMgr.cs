@@ -17,7 +17,7 @@ namespace GameFramework
     /// Load Bootstrap First
     /// Project Settings -> Script Execution Order
     /// </summary>
-    [DefaultExecutionOrder(-2147483648)]
+    [DefaultExecutionOrder(int.MinValue)]
     public class AppUpdateMgr : MonoBehaviour
     {
         public bool ShowLog;
@@ -259,13 +259,12 @@ namespace GameFramework
                 {
                     foreach (var path in compressPaths)
                     {
-                        var localpath = path;
                         var outputPath = Application.persistentDataPath;
-                        if (localpath.EndsWith("Textures"))
+                        if (path.EndsWith("Textures"))
                             outputPath = PathUtils.PathCombine(outputPath, "Textures");
                         Loom.StartSingleThread(delegate
                         {
-                            if (!SharpZip.DecomparessFile(localpath, outputPath))
+                            if (!SharpZip.DecomparessFile(path, outputPath))
                             {
                                 failed = true;
                             }
